@@ -1,0 +1,12 @@
+using System.Security;
+using System.Xml.XPath;
+
+namespace Tools
+{
+    /// <summary>
+    /// Distinguishes text content from element content in XML objects.
+    /// </summary>
+    public enum XmlObjectType { Text, Element };
+
+
+}
