@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Threading;
 using static Utilities;
+using TcpComm.Utilities;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
