@@ -16,7 +16,6 @@ using TcpComm.Utilities;
 public static class Utilities
 {
     private const int ClosingLength = -1;
-    private const int MaximumPacketLength = 16 * 1024 * 1024;
 
     public static EncryptionTools.AesEncryptor CreateEncryptor(string psk)
     {
@@ -81,7 +80,7 @@ public static class Utilities
         byte[] header = new byte[4];
         if (!ReadExactly(stream, header)) return false;
         int length = BitConverter.ToInt32(header, 0);
-        if (length < 0 || length > MaximumPacketLength) return false;
+        if (length < 0) return false;
         payload = new byte[length];
         return ReadExactly(stream, payload);
     }

@@ -132,7 +132,7 @@ namespace TcpComm.Utilities
         /// </summary>
         public bool CreateRelayPair(ref TcpStream other, ref string errMsg)
         {
-            if (other == null || !other.isRunning || !isRunning) { errMsg = "Both streams must be running to be paired."; return false; }
+            if (other == null) { errMsg = "There is no stream to pair with."; return false; }
             partner = other;
             other.partner = this;
             paired = true;
