@@ -4,17 +4,21 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 /// <summary>
 /// Runs Utility.exe under mono as its users do, with the stand-ins of stubs/windows first on PATH,
-/// Mono's registry in a temporary folder and downloads sent to a closed loopback port.
+/// Mono's registry in a temporary folder, downloads sent to a closed loopback port and, unless a test says
+/// otherwise, the service manager's stand-in (stubs/ServiceProcess) on MONO_PATH.
 /// </summary>
 public class UtilityTests : IDisposable
 {
     private static readonly string Built = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string Stubs = Path.GetFullPath(Path.Combine(Built, "..", "..", "..", "..", "stubs", "windows"));
+    private static readonly string ServiceManager = Path.GetFullPath(Path.Combine(Built, "..", "..", "..", "..", "stubs", "ServiceProcess", "bin", "Debug", "net48"));
     private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    private string ServiceKey => Path.Combine(root, "registry", "LocalMachine", "system", "currentcontrolset", "services", "enconnector");
 
     private string Folder(string name, params string[] files)
     {
@@ -31,13 +35,18 @@ public class UtilityTests : IDisposable
 
     private void RegisterService(string installFolder)
     {
-        string key = Path.Combine(root, "registry", "LocalMachine", "system", "currentcontrolset", "services", "enconnector");
-        Directory.CreateDirectory(key);
-        File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"ImagePath\" type=\"string\">"
+        Directory.CreateDirectory(ServiceKey);
+        File.WriteAllText(Path.Combine(ServiceKey, "values.xml"), "<values><value name=\"ImagePath\" type=\"string\">"
             + Path.Combine(installFolder, "ENConnector.exe") + "</value></values>");
     }
 
-    private string Run(string folder, string argument)
+    private bool ServiceRunning()
+    {
+        string values = Path.Combine(ServiceKey, "values.xml");
+        return File.Exists(values) && File.ReadAllText(values).Contains(">Running<");
+    }
+
+    private Process Start(string folder, string argument, bool withServiceManager)
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -53,7 +62,13 @@ public class UtilityTests : IDisposable
         start.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
         start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
         start.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + closedPort;
-        using (Process process = Process.Start(start))
+        if (withServiceManager) start.EnvironmentVariables["MONO_PATH"] = ServiceManager;
+        return Process.Start(start);
+    }
+
+    private string Run(string folder, string argument, bool withServiceManager = true)
+    {
+        using (Process process = Start(folder, argument, withServiceManager))
         {
             var error = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEndAsync();
@@ -89,6 +104,7 @@ public class UtilityTests : IDisposable
         Assert.True(File.Exists(Path.Combine(install, "utility.exe")), output);
         Assert.True(File.Exists(Path.Combine(install, "unzip.exe")), output);
         Assert.Contains("We're in the service install folder.", output);
+        Assert.Contains("Updating security on the target folder...", output);
     }
 
     [Fact]
@@ -105,11 +121,35 @@ public class UtilityTests : IDisposable
     {
         string setup = Folder("setup", "Utility.exe", "TcpComm.dll", "ENConnectorSetup.exe", "ENConnectorSetup.msi");
         File.WriteAllText(Path.Combine(setup, "config.ini"), "psk=the key");
-        string output = Run(setup, "/doquietsetup");
+        // Without the service manager's stand-in: the /dosetup that it starts would end in a message box whose id no test has.
+        string output = Run(setup, "/doquietsetup", false);
         string install = Assert.Single(Directory.GetDirectories(setup));
         Assert.True(File.Exists(Path.Combine(install, "ENConnector.exe")), output);
         Assert.Equal("psk=the key", File.ReadAllText(Path.Combine(install, "config.ini")));
         Assert.Contains("We're in some random folder!", output);
+    }
+
+    [Fact]
+    public void RestartServiceStopsAndStartsTheService()
+    {
+        RegisterService(Folder("install"));
+        string output = Run(Folder("download", "Utility.exe", "TcpComm.dll"), "/restartservice");
+        Assert.InRange(output.IndexOf("ENConnector is Stopped."), 0, output.IndexOf("ENConnector is Running."));
+        Assert.True(ServiceRunning(), output);
+    }
+
+    [Fact]
+    public void SetupInstallsAndLeavesTheServiceRunning()
+    {
+        string setup = Folder("setup", "Utility.exe", "TcpComm.dll", "ENConnectorSetup.exe", "ENConnectorSetup.msi");
+        File.WriteAllText(Path.Combine(setup, "config.ini"), "psk=the key");
+        using (Process process = Start(setup, "/dosetup", true))
+        {
+            DateTime until = DateTime.Now.AddSeconds(60);
+            while (!ServiceRunning() && !process.HasExited && DateTime.Now < until) Thread.Sleep(100);
+            if (!process.HasExited) process.Kill();
+        }
+        Assert.True(ServiceRunning());
     }
 
     public void Dispose()
