@@ -85,9 +85,8 @@ public class ServerCommandTests
         using (ServerHarness h = new ServerHarness())
         {
             Connector a = h.LogIn("A");
-            Assert.True(a.OpenDataStream("listing"));
-            a.SendCmd("cmd=senddirectorycontents;sessionname=listing;taskid=" + folder);
-            Assert.NotNull(a.WaitFor("listing:DIRECTORY_CONTENTS:://sub::FILES:://file.txt:3"));
+            a.SendCmd("cmd=senddirectorycontents;sessionname=A;taskid=" + folder);
+            Assert.NotNull(a.WaitFor("SYSTEM_AUTO_UTILITY_STREAM:DIRECTORY_CONTENTS:://sub::FILES:://file.txt:3"));
         }
         Directory.Delete(folder, true);
     }

@@ -36,6 +36,7 @@ public class ServerTests
             Assert.True(h.WasHeard("|A connected."));
             Assert.Equal("encryption failure", h.Connector("B", "a wrong key").Login(h.EndPoint));
             Assert.True(h.WasHeard("|B connection failed: encryption failure."));
+            Assert.Throws<ArgumentException>(() => new Server((tag, buffer, count, sessionId) => { }, true));
             string errMsg = "";
             Assert.True(h.Server.SendText("secret text", "A", ref errMsg), errMsg);
             Assert.NotNull(a.WaitFor("SYSTEM_AUTO_UTILITY_STREAM:secret text"));

@@ -111,6 +111,7 @@ namespace TcpComm {
     public Server(CallbackPrototype _callback, bool _useEncryption = false, string preSharedEncryptionKey="") {
       callback          = _callback;
       useEncryption = _useEncryption;
+      if (_useEncryption & preSharedEncryptionKey.Equals("")) throw new ArgumentException("Encryption needs a pre-shared key.", "preSharedEncryptionKey");
         psk               = preSharedEncryptionKey.Equals("") ? "1234567891011121314151617" : preSharedEncryptionKey;
         encryptor         = new Utilities.EncryptionTools.AesEncryptor(psk,"Kosher","SHA1",1,"OFRna73m*aze01xY",256);
     }
@@ -374,7 +375,7 @@ namespace TcpComm {
       if (whitelistedIpAddresses.Count == 0) return true;                   //No whitelist, no IP restrictions
       String addrStr = "";
       addrStr = client.Client.RemoteEndPoint.ToString();
-      if (addrStr.Contains(":")) addrStr = addrStr.Split(':')[0];
+      if (addrStr.Contains(":")) addrStr = addrStr.Substring(0, addrStr.LastIndexOf(':')).Trim('[', ']');
       IPAddress remoteIP;
       try {
         remoteIP = IPAddress.Parse(addrStr);      
@@ -419,7 +420,7 @@ namespace TcpComm {
         string remoteString     = "";
         remoteString            = client.Client.RemoteEndPoint.ToString();
 
-        if (remoteString.Contains(":")) remoteString = remoteString.Split(':')[0];
+        if (remoteString.Contains(":")) remoteString = remoteString.Substring(0, remoteString.LastIndexOf(':')).Trim('[', ']');
         
         GetCmd(client, ref theCmd, 6, false, "", ref encryptor, ref errMsg);   //Get the initial connection string from the remote object
 
@@ -465,11 +466,12 @@ namespace TcpComm {
               }
               GetCmd(client,ref theCmd,3,true,psk,ref encryptor,ref errMsg);
               xmlData = CmdToXmlObject(theCmd);
-              if (!xmlData.GetAttribute("","encryption").Equals("ok")) {               //This client will close the connection after unsuccessful encryption attempt....no reason for us to do anything here
+              if (!xmlData.GetAttribute("","encryption").Equals("ok")) {               //Unsuccessful encryption attempt: drop the connection
                 if (enableLogging) {
                   log.Information("Connection from " + remoteString  + " was rejected because it was attempting to connect with an incorrect psk.");
                 }
                 SystemMessage(Sesid+" connection failed: encryption failure.");
+                stream.Close(); client.Close();
                 return;
               } 
               
@@ -486,6 +488,7 @@ namespace TcpComm {
               }
             } else {
               sess.SendCmd("cmd=loginfailed:duplicate", ref errMsg);
+              sess.cmdStream.ForceClose();
             }
           
             return;
@@ -815,7 +818,6 @@ namespace TcpComm {
             }
           } else {
               if (xml.GetAttribute("", "cmd").Equals("shutdown")) {
-                collection.RemoveSession(SessionId);
                 Thread subbedThread = new Thread(new ThreadStart(ShutDown));
                 subbedThread.Start();
               }
@@ -874,10 +876,12 @@ namespace TcpComm {
             DirectoryInfo[] dirz;
             FileInfo[] fi;
             StringBuilder sb = new StringBuilder();
+            Session target = null;
+            if (!collection.GetSession(sessionName, ref target)) return;
             sb.Append("DIRECTORY_CONTENTS::");
             
             try{dr = new DirectoryInfo(directory);
-            }catch (Exception){ sb.Append("::FILES::"); SendText(sb.ToString(),sessionName,ref error);return;} //Not a directory, or not found, send empty record
+            }catch (Exception){ sb.Append("::FILES::"); target.SendText(sb.ToString(),ref error);return;} //Not a directory, or not found, send empty record
             
             try { dirz = dr.GetDirectories();
             foreach (DirectoryInfo di in dirz) {
@@ -888,7 +892,7 @@ namespace TcpComm {
             try { fi = dr.GetFiles();
             foreach (FileInfo fl in fi) { sb.Append("//"); sb.Append(fl.Name); sb.Append(":");sb.Append(fl.Length.ToString());}
             } catch { }
-            SendText(sb.ToString(), sessionName,ref error);
+            target.SendText(sb.ToString(),ref error);
         }
 
         private void CloseDataStreamPair(object o) {
@@ -952,6 +956,7 @@ namespace TcpComm {
       private void ShutDown() {
         string errMsg="";
         SendCmd("cmd=close:ok",ref errMsg);
+        collection.RemoveSession(SessionId);
         Thread.Sleep(500);
         Close(true,false);
       }
@@ -1060,7 +1065,8 @@ namespace TcpComm {
         if (dataStreamCollection.Keys.Contains(streamName)) {
           TcpStream stream;
           if (!dataStreamCollection.TryGetValue(streamName, out stream)) { errMsg = "Could not retreive the new datastream from the collection."; return false; }
-          while (!stream.isRunning) { Thread.Sleep(1); }
+          while (!stream.isRunning & (stream.State == TcpStream.StreamState.Connected)) { Thread.Sleep(1); }
+          if (!stream.isRunning) { errMsg = "The datastream " + streamName + " closed before it started."; return false; }
           return true;
         } else {
           errMsg = "Datastream was not created before the timeout peroid (" + timeoutSeconds.ToString() + " seconds) expired.";
