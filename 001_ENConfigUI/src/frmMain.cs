@@ -145,7 +145,7 @@ namespace ENConfigUI
             }
             try
             {
-                Updater.AddDirectorySecurity(path, "Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+                Updater.AddDirectorySecurity(path, WindowsIdentity.GetCurrent().Name, FileSystemRights.FullControl, AccessControlType.Allow);
             }
             catch (Exception ex)
             {
@@ -238,7 +238,7 @@ namespace ENConfigUI
             }
             finally
             {
-                Updater.RemoveDirectorySecurity(path, "everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+                Updater.RemoveDirectorySecurity(path, WindowsIdentity.GetCurrent().Name, FileSystemRights.FullControl, AccessControlType.Allow);
             }
         }
 
@@ -257,6 +257,7 @@ namespace ENConfigUI
                 try
                 {
                     UInt16 port = UInt16.Parse(tbPort.Text.Trim()); //just testing input
+                    if (port == 0) throw new OverflowException();
                 }
                 catch (Exception)
                 {
