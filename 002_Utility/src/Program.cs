@@ -1,15 +1,6 @@
-using Microsoft.Win32;
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net;
-using System.Reflection;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using TcpComm.Utilities;
@@ -55,8 +46,8 @@ namespace Utility
                 }
                 if (arg.ToLower().Equals("/restartservice"))
                 {
-                    Updater updater2 = new Updater();
-                    updater2.RestartService(false);
+                    Updater updater = new Updater();
+                    updater.RestartService(false);
                 }
                 if (arg.ToLower().Equals("/doquietsetup"))
                 {
@@ -66,8 +57,8 @@ namespace Utility
                 }
                 if (arg.ToLower().Equals("/dosetup"))
                 {
-                    Setup setup2 = new Setup();
-                    setup2.Start();
+                    Setup setup = new Setup();
+                    setup.Start();
                     Application.Exit();
                 }
             }
@@ -80,39 +71,38 @@ namespace Utility
             public void Start()
             {
                 string[] files = Directory.GetFiles(Path.GetDirectoryName(Application.ExecutablePath));
-                string b = "C:\\Program Files (x86)\\Galnevo Industries LLC\\Extended Networking\\Connector";
-                string a = "";
-                bool b2 = false;
-                bool b3 = false;
-                bool b4 = false;
-                string[] array = files;
-                foreach (string text in array)
+                string installFolder = "C:\\Program Files (x86)\\Galnevo Industries LLC\\Extended Networking\\Connector";
+                string configIniPath = "";
+                bool foundExe = false;
+                bool foundMsi = false;
+                bool foundConfigIni = false;
+                foreach (string file in files)
                 {
-                    if (Path.GetFileName(text).ToLower().Contains("enconnectorsetup.exe"))
+                    if (Path.GetFileName(file).ToLower().Contains("enconnectorsetup.exe"))
                     {
-                        b2 = true;
+                        foundExe = true;
                     }
-                    if (Path.GetFileName(text).ToLower().Contains("enconnectorsetup.msi"))
+                    if (Path.GetFileName(file).ToLower().Contains("enconnectorsetup.msi"))
                     {
-                        b3 = true;
+                        foundMsi = true;
                     }
-                    if (Path.GetFileName(text).ToLower().Contains("config.ini"))
+                    if (Path.GetFileName(file).ToLower().Contains("config.ini"))
                     {
-                        a = text;
-                        b4 = true;
+                        configIniPath = file;
+                        foundConfigIni = true;
                     }
                 }
-                if (!b2 || !b3)
+                if (!foundExe || !foundMsi)
                 {
                     MessageBox.Show("Galnevo Industries LLC Connector could not be set up. Some of the required install files are missing!", "Connector Setup Failed", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     Application.Exit();
                     return;
                 }
-                if (b4 && !Directory.Exists(b))
+                if (foundConfigIni && !Directory.Exists(installFolder))
                 {
                     try
                     {
-                        Directory.CreateDirectory(b);
+                        Directory.CreateDirectory(installFolder);
                     }
                     catch (Exception ex)
                     {
@@ -128,48 +118,47 @@ namespace Utility
                     {
                         FileName = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "ENConnectorSetup.exe")
                     };
-                    if (b4)
+                    if (foundConfigIni)
                     {
                         process.StartInfo.Arguments = "/passive";
                     }
                     process.Start();
-                    if (b4)
+                    if (foundConfigIni)
                     {
                         process.WaitForExit();
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    MessageBox.Show("Install failed! The utility.exe could not be started. The error returned is: " + ex2.Message, "Connector Setup", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    MessageBox.Show("Install failed! The utility.exe could not be started. The error returned is: " + ex.Message, "Connector Setup", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
-                if (b4)
+                if (foundConfigIni)
                 {
                     try
                     {
-                        File.Copy(a, Path.Combine(b, "config.ini"), true);
+                        File.Copy(configIniPath, Path.Combine(installFolder, "config.ini"), true);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show("The included configuration file could not be copied to the install folder. The error returned is: " + ex3.Message, "Connector Setup failed", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show("The included configuration file could not be copied to the install folder. The error returned is: " + ex.Message, "Connector Setup failed", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         Application.Exit();
                         return;
                     }
-                    b2 = false;
-                    b4 = false;
-                    files = Directory.GetFiles(b);
-                    array = files;
-                    foreach (string text2 in array)
+                    foundExe = false;
+                    foundConfigIni = false;
+                    files = Directory.GetFiles(installFolder);
+                    foreach (string file in files)
                     {
-                        if (Path.GetFileName(text2).ToLower().Contains("enconnector.exe"))
+                        if (Path.GetFileName(file).ToLower().Contains("enconnector.exe"))
                         {
-                            b2 = true;
+                            foundExe = true;
                         }
-                        if (Path.GetFileName(text2).ToLower().Contains("config.ini"))
+                        if (Path.GetFileName(file).ToLower().Contains("config.ini"))
                         {
-                            b4 = true;
+                            foundConfigIni = true;
                         }
                     }
-                    if (b2 & b4)
+                    if (foundExe & foundConfigIni)
                     {
                         Updater updater = new Updater();
                         updater.RestartService(false);

@@ -59,19 +59,17 @@ namespace TcpComm.Utilities
         public static string GetAssemblyPathWithoutFileName()
         {
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
-            string text = executingAssembly.Location.Replace(Path.GetFileName(executingAssembly.Location), "");
-            return text;
+            return executingAssembly.Location.Replace(Path.GetFileName(executingAssembly.Location), "");
         }
 
         public static bool GetInstallPathOfService(string serviceName, out string servicePath)
         {
             try
             {
-                RegistryKey localMachine = Registry.LocalMachine;
-                localMachine = localMachine.OpenSubKey("System\\CurrentControlSet\\Services\\" + serviceName);
-                if (localMachine != null)
+                RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Services\\" + serviceName);
+                if (serviceKey != null)
                 {
-                    servicePath = localMachine.GetValue("ImagePath").ToString().Replace("\"", "");
+                    servicePath = serviceKey.GetValue("ImagePath").ToString().Replace("\"", "");
                     servicePath = servicePath.Replace(Path.GetFileName(servicePath), "");
                 }
                 else
@@ -156,9 +154,9 @@ namespace TcpComm.Utilities
 
         private List<string> GetFilesList(string theFolder, bool recurseSubdirectories = true)
         {
-            List<string> list = new List<string>();
-            List<string> collection = new List<string>();
-            List<string> collection2 = new List<string>();
+            List<string> files = new List<string>();
+            List<string> subdirectories = new List<string>();
+            List<string> subdirectoryFiles = new List<string>();
             DirectoryInfo directoryInfo = new DirectoryInfo(theFolder);
             if (!directoryInfo.Exists)
             {
@@ -166,8 +164,8 @@ namespace TcpComm.Utilities
             }
             try
             {
-                list.AddRange(Directory.GetFiles(theFolder));
-                collection = Directory.GetDirectories(theFolder).ToList();
+                files.AddRange(Directory.GetFiles(theFolder));
+                subdirectories = Directory.GetDirectories(theFolder).ToList();
             }
             catch (Exception)
             {
@@ -175,15 +173,15 @@ namespace TcpComm.Utilities
             }
             if (!recurseSubdirectories)
             {
-                return list;
+                return files;
             }
-            foreach (string item in collection)
+            foreach (string subdirectory in subdirectories)
             {
-                collection2 = GetFilesList(item);
-                if (collection2 != null)
-                    list.AddRange(collection2);
+                subdirectoryFiles = GetFilesList(subdirectory);
+                if (subdirectoryFiles != null)
+                    files.AddRange(subdirectoryFiles);
             }
-            return list;
+            return files;
         }
 
         public static void AddDirectorySecurity(string FileName, string Account, FileSystemRights Rights, AccessControlType ControlType)
@@ -205,20 +203,20 @@ namespace TcpComm.Utilities
         private bool CopyUpdateFiles(ref string errMsg)
         {
             List<string> filesList = GetFilesList(sourceFolder, false);
-            List<string> list = new List<string>();
-            foreach (string item in filesList)
+            List<string> filesToCopy = new List<string>();
+            foreach (string file in filesList)
             {
-                if (!item.ToLower().Trim().EndsWith("\\utility.exe") && !item.ToLower().Trim().EndsWith("\\update.zip") && !item.ToLower().Trim().EndsWith("\\update.exe"))
+                if (!file.ToLower().Trim().EndsWith("\\utility.exe") && !file.ToLower().Trim().EndsWith("\\update.zip") && !file.ToLower().Trim().EndsWith("\\update.exe"))
                 {
-                    list.Add(item);
+                    filesToCopy.Add(file);
                 }
             }
-            foreach (string item2 in list)
+            foreach (string file in filesToCopy)
             {
                 try
                 {
-                    Console.WriteLine("Updating file: " + Path.GetFileName(item2));
-                    File.Copy(item2, Path.Combine(targetFolder, Path.GetFileName(item2)), true);
+                    Console.WriteLine("Updating file: " + Path.GetFileName(file));
+                    File.Copy(file, Path.Combine(targetFolder, Path.GetFileName(file)), true);
                 }
                 catch (Exception ex)
                 {
@@ -227,7 +225,7 @@ namespace TcpComm.Utilities
                 }
                 try
                 {
-                    File.Delete(item2);
+                    File.Delete(file);
                 }
                 catch (Exception)
                 {
@@ -264,8 +262,7 @@ namespace TcpComm.Utilities
             Process[] processesByName = Process.GetProcessesByName("ENConnector");
             if (processesByName.Length > 0)
             {
-                Process[] array = processesByName;
-                foreach (Process process in array)
+                foreach (Process process in processesByName)
                 {
                     try
                     {
@@ -281,12 +278,11 @@ namespace TcpComm.Utilities
                 processesByName = Process.GetProcessesByName("ENConnector");
                 if (processesByName.Length > 0)
                 {
-                    Process[] array2 = processesByName;
-                    foreach (Process process2 in array2)
+                    foreach (Process process in processesByName)
                     {
                         try
                         {
-                            process2.Kill();
+                            process.Kill();
                         }
                         catch (Exception)
                         {
@@ -317,11 +313,11 @@ namespace TcpComm.Utilities
             try
             {
                 url = ((url.Equals("")) ? "http://www.connector-updates.example/update/connector/update.zip" : url);
-                string[] array = Regex.Split(url, "/");
-                string text = array[array.Length - 1];
+                string[] urlParts = Regex.Split(url, "/");
+                string fileName = urlParts[urlParts.Length - 1];
                 WebClient webClient = new WebClient();
-                text = Path.Combine(Directory.GetCurrentDirectory(), text);
-                webClient.DownloadFile(url, text);
+                fileName = Path.Combine(Directory.GetCurrentDirectory(), fileName);
+                webClient.DownloadFile(url, fileName);
             }
             catch (Exception ex)
             {
@@ -349,7 +345,7 @@ namespace TcpComm.Utilities
 
         public void DoUpdate()
         {
-            string errMsg = "";
+            string updatePackage = "";
             if (updateStartupState == UpdateStartupState.StartingInRandomDownloadFolder)
             {
                 Console.WriteLine("Verifying updatefolder existance...");
@@ -371,20 +367,20 @@ namespace TcpComm.Utilities
                 Console.WriteLine("Looking for the update package...");
                 if (File.Exists(Path.Combine(currentFolder, "update.zip")))
                 {
-                    errMsg = Path.Combine(currentFolder, "update.zip");
+                    updatePackage = Path.Combine(currentFolder, "update.zip");
                 }
                 if (File.Exists(Path.Combine(currentFolder, "update.exe")))
                 {
-                    errMsg = Path.Combine(currentFolder, "update.exe");
+                    updatePackage = Path.Combine(currentFolder, "update.exe");
                 }
                 Directory.SetCurrentDirectory(currentFolder);
-                string errMsg2 = "";
-                if (errMsg.Equals(""))
+                string errMsg = "";
+                if (updatePackage.Equals(""))
                 {
                     Console.WriteLine("Downloading update.zip...");
-                    if (!DownloadFile("", ref errMsg2))
+                    if (!DownloadFile("", ref errMsg))
                     {
-                        Console.WriteLine("The downloaded update.zip file could not be found, and could not be downloaded. The error returned is: " + errMsg2);
+                        Console.WriteLine("The downloaded update.zip file could not be found, and could not be downloaded. The error returned is: " + errMsg);
                         Console.WriteLine("This installer must be run as administrator.");
                         complete = true;
                         return;
@@ -392,9 +388,9 @@ namespace TcpComm.Utilities
                 }
                 if (File.Exists(Path.Combine(currentFolder, "update.zip")))
                 {
-                    errMsg = Path.Combine(currentFolder, "update.zip");
+                    updatePackage = Path.Combine(currentFolder, "update.zip");
                 }
-                if (errMsg.Equals(""))
+                if (updatePackage.Equals(""))
                 {
                     Console.WriteLine("The downloaded update package could not be found. Please download it and run this utility again.");
                     complete = true;
@@ -411,48 +407,48 @@ namespace TcpComm.Utilities
                         {
                             File.Delete(item);
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine("The update folder could not be emptied. The error returned is: " + ex2.Message);
+                            Console.WriteLine("The update folder could not be emptied. The error returned is: " + ex.Message);
                             Console.WriteLine("This installer must be run as administrator.");
                             complete = true;
                             return;
                         }
                     }
                 }
-                catch (Exception ex3)
+                catch (Exception ex)
                 {
-                    Console.WriteLine("The update folder could not be emptied. The error returned is: " + ex3.Message);
+                    Console.WriteLine("The update folder could not be emptied. The error returned is: " + ex.Message);
                     Console.WriteLine("This installer must be run as administrator.");
                     complete = true;
                     return;
                 }
                 try
                 {
-                    File.Copy(errMsg, Path.Combine(sourceFolder, Path.GetFileName(errMsg)));
+                    File.Copy(updatePackage, Path.Combine(sourceFolder, Path.GetFileName(updatePackage)));
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    Console.WriteLine("Could not copy update files to the update folder. The error returned is: " + ex4.Message);
+                    Console.WriteLine("Could not copy update files to the update folder. The error returned is: " + ex.Message);
                     Console.WriteLine("This installer must be run as administrator.");
                     complete = true;
                     return;
                 }
-                if (errMsg.ToLower().EndsWith(".exe"))
+                if (updatePackage.ToLower().EndsWith(".exe"))
                 {
                     Directory.SetCurrentDirectory(sourceFolder);
                     ExecuteCommand("\"" + Path.Combine(sourceFolder, "update.exe\""), waitForExitAndEchoStdOut: false);
                     complete = true;
                 }
-                else if (errMsg.ToLower().EndsWith(".zip"))
+                else if (updatePackage.ToLower().EndsWith(".zip"))
                 {
-                    string text = Path.Combine(currentFolder, "unzip.exe");
+                    string unzipInCurrentFolder = Path.Combine(currentFolder, "unzip.exe");
                     Directory.SetCurrentDirectory(currentFolder);
-                    if (!File.Exists(text) && !File.Exists(Path.Combine(targetFolder, "unzip.exe"))
-                        && !DownloadFile("http://www.connector-updates.example/update/connector/unzip.zip", ref errMsg2))
+                    if (!File.Exists(unzipInCurrentFolder) && !File.Exists(Path.Combine(targetFolder, "unzip.exe"))
+                        && !DownloadFile("http://www.connector-updates.example/update/connector/unzip.zip", ref errMsg))
                     {
 
-                        Console.WriteLine("Could not find or download unzip.exe. without this utility, the update can not continue. The error returned is: " + errMsg2);
+                        Console.WriteLine("Could not find or download unzip.exe. without this utility, the update can not continue. The error returned is: " + errMsg);
                         Console.WriteLine("This installer must be run as administrator.");
                         complete = true;
                         return;
@@ -463,23 +459,23 @@ namespace TcpComm.Utilities
                         {
                             File.Move(Path.Combine(currentFolder, "unzip.zip"), Path.Combine(targetFolder, "unzip.exe"));
                         }
-                        catch (Exception ex6)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine("Could not copy update files to the target folder. The error returned is: " + ex6.Message);
+                            Console.WriteLine("Could not copy update files to the target folder. The error returned is: " + ex.Message);
                             Console.WriteLine("This installer must be run as administrator.");
                             complete = true;
                             return;
                         }
                     }
-                    if (File.Exists(text) && !File.Exists(Path.Combine(targetFolder, "unzip.exe")))
+                    if (File.Exists(unzipInCurrentFolder) && !File.Exists(Path.Combine(targetFolder, "unzip.exe")))
                     {
                         try
                         {
                             File.Move(Path.Combine(currentFolder, "unzip.exe"), Path.Combine(targetFolder, "unzip.exe"));
                         }
-                        catch (Exception ex7)
+                        catch (Exception ex)
                         {
-                            Console.WriteLine("Could not copy update files to the target folder. The error returned is: " + ex7.Message);
+                            Console.WriteLine("Could not copy update files to the target folder. The error returned is: " + ex.Message);
                             Console.WriteLine("This installer must be run as administrator.");
                             complete = true;
                             return;
@@ -487,14 +483,13 @@ namespace TcpComm.Utilities
                     }
                     if (!File.Exists(Path.Combine(targetFolder, "unzip.exe")))
                     {
-                        Console.WriteLine("Could not find or download unzip.exe. Without this utility, the update can not continue. The error returned is: " + errMsg2);
+                        Console.WriteLine("Could not find or download unzip.exe. Without this utility, the update can not continue. The error returned is: " + errMsg);
                         Console.WriteLine("This installer must be run as administrator.");
                         complete = true;
                         return;
                     }
                     Directory.SetCurrentDirectory(sourceFolder);
-                    string arg = Path.Combine(targetFolder, "unzip.exe");
-                    ExecuteCommand("\"" + arg + "\" update.zip");
+                    ExecuteCommand("\"" + Path.Combine(targetFolder, "unzip.exe") + "\" update.zip");
                     try
                     {
                         File.Copy(Path.Combine(sourceFolder, "utility.exe"), Path.Combine(targetFolder, "utility.exe"), true);
@@ -507,9 +502,9 @@ namespace TcpComm.Utilities
                         {
                         }
                     }
-                    catch (Exception ex8)
+                    catch (Exception ex)
                     {
-                        Console.WriteLine("Could not update utility.exe. Without doing this, the update will not complete correctly. The error returned is: " + ex8.Message);
+                        Console.WriteLine("Could not update utility.exe. Without doing this, the update will not complete correctly. The error returned is: " + ex.Message);
                         Console.WriteLine("This installer must be run as administrator.");
                         complete = true;
                         return;
@@ -540,24 +535,24 @@ namespace TcpComm.Utilities
             else if (updateStartupState == UpdateStartupState.StartingInUpdateFolder)
             {
                 Directory.SetCurrentDirectory(sourceFolder);
-                bool flag = true;
+                bool allFilesPresent = true;
                 if (!File.Exists(Path.Combine(sourceFolder, "ENConfigUI.exe")))
                 {
-                    flag = false;
+                    allFilesPresent = false;
                 }
                 if (!File.Exists(Path.Combine(sourceFolder, "ENConnector.exe")))
                 {
-                    flag = false;
+                    allFilesPresent = false;
                 }
                 if (!File.Exists(Path.Combine(sourceFolder, "TcpComm.dll")))
                 {
-                    flag = false;
+                    allFilesPresent = false;
                 }
                 if (!File.Exists(Path.Combine(sourceFolder, "Utility.exe")))
                 {
-                    flag = false;
+                    allFilesPresent = false;
                 }
-                if (!flag)
+                if (!allFilesPresent)
                 {
                     Console.WriteLine("There are important update files missing. Please download update.zip and try again.");
                     Console.WriteLine("This installer must be run as administrator.");
@@ -576,9 +571,9 @@ namespace TcpComm.Utilities
                     {
                     }
                 }
-                catch (Exception ex9)
+                catch (Exception ex)
                 {
-                    Console.WriteLine("Could not update utility.exe. Without doing this, the update will not complete correctly. The error returned is: " + ex9.Message);
+                    Console.WriteLine("Could not update utility.exe. Without doing this, the update will not complete correctly. The error returned is: " + ex.Message);
                     Console.WriteLine("This installer must be run as administrator.");
                     complete = true;
                     return;
@@ -613,14 +608,14 @@ namespace TcpComm.Utilities
                     Console.WriteLine("Updates files not found.");
                     return;
                 }
-                string errMsg2 = "";
-                bool flag2 = false;
+                string errMsg = "";
+                bool copyFailed = false;
                 if (File.Exists(Path.Combine(sourceFolder, "utility.exe")))
                 {
                     new Thread(delegate ()
                     {
-                        DateTime value = DateTime.Now.AddSeconds(10.0);
-                        while (File.Exists(Path.Combine(sourceFolder, "utility.exe")) && DateTime.Now < value)
+                        DateTime deleteUntil = DateTime.Now.AddSeconds(10.0);
+                        while (File.Exists(Path.Combine(sourceFolder, "utility.exe")) && DateTime.Now < deleteUntil)
                         {
                             try
                             {
@@ -645,9 +640,9 @@ namespace TcpComm.Utilities
                 Console.WriteLine("Updating security on the target folder...");
                 AddDirectorySecurity(targetFolder, "everyone", FileSystemRights.FullControl, AccessControlType.Allow);
                 Console.WriteLine("Updating the service files:");
-                if (!CopyUpdateFiles(ref errMsg2))
+                if (!CopyUpdateFiles(ref errMsg))
                 {
-                    flag2 = true;
+                    copyFailed = true;
                 }
                 Console.WriteLine("Starting the ENConnector service...");
                 StartService();
