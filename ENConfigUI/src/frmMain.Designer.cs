@@ -40,24 +40,24 @@ namespace ENConfigUI
             this.pbConnector = new System.Windows.Forms.PictureBox();
             this.lblTitle = new System.Windows.Forms.Label();
             this.pnlContent = new System.Windows.Forms.Panel();
-            this.groupBox1 = new System.Windows.Forms.GroupBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.gbServerConfig = new System.Windows.Forms.GroupBox();
+            this.lblPort = new System.Windows.Forms.Label();
             this.tbPort = new System.Windows.Forms.TextBox();
-            this.label3 = new System.Windows.Forms.Label();
+            this.lblServer = new System.Windows.Forms.Label();
             this.tbServerName = new System.Windows.Forms.TextBox();
             this.gbBasicConfig = new System.Windows.Forms.GroupBox();
             this.lblConsole = new System.Windows.Forms.Label();
             this.cbConsoleSecurity = new System.Windows.Forms.ComboBox();
             this.lblPsk = new System.Windows.Forms.Label();
             this.tbPsk = new System.Windows.Forms.TextBox();
-            this.lblServerAddress = new System.Windows.Forms.Label();
+            this.lblConnectorId = new System.Windows.Forms.Label();
             this.tbConnectorId = new System.Windows.Forms.TextBox();
             this.pnlFooter.SuspendLayout();
             this.tsSaveCancel.SuspendLayout();
             this.pnlHeader.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.pbConnector)).BeginInit();
             this.pnlContent.SuspendLayout();
-            this.groupBox1.SuspendLayout();
+            this.gbServerConfig.SuspendLayout();
             this.gbBasicConfig.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -174,34 +174,34 @@ namespace ENConfigUI
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
             this.pnlContent.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
-            this.pnlContent.Controls.Add(this.groupBox1);
+            this.pnlContent.Controls.Add(this.gbServerConfig);
             this.pnlContent.Controls.Add(this.gbBasicConfig);
             this.pnlContent.Location = new System.Drawing.Point(-4, 2);
             this.pnlContent.Name = "pnlContent";
             this.pnlContent.Size = new System.Drawing.Size(445, 233);
             this.pnlContent.TabIndex = 2;
             // 
-            // groupBox1
+            // gbServerConfig
             // 
-            this.groupBox1.Controls.Add(this.label2);
-            this.groupBox1.Controls.Add(this.tbPort);
-            this.groupBox1.Controls.Add(this.label3);
-            this.groupBox1.Controls.Add(this.tbServerName);
-            this.groupBox1.Location = new System.Drawing.Point(225, 121);
-            this.groupBox1.Name = "groupBox1";
-            this.groupBox1.Size = new System.Drawing.Size(200, 77);
-            this.groupBox1.TabIndex = 2;
-            this.groupBox1.TabStop = false;
-            this.groupBox1.Text = "Server Specific:";
+            this.gbServerConfig.Controls.Add(this.lblPort);
+            this.gbServerConfig.Controls.Add(this.tbPort);
+            this.gbServerConfig.Controls.Add(this.lblServer);
+            this.gbServerConfig.Controls.Add(this.tbServerName);
+            this.gbServerConfig.Location = new System.Drawing.Point(225, 121);
+            this.gbServerConfig.Name = "gbServerConfig";
+            this.gbServerConfig.Size = new System.Drawing.Size(200, 77);
+            this.gbServerConfig.TabIndex = 2;
+            this.gbServerConfig.TabStop = false;
+            this.gbServerConfig.Text = "Server Specific:";
             // 
-            // label2
+            // lblPort
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point(28, 45);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(29, 13);
-            this.label2.TabIndex = 3;
-            this.label2.Text = "Port:";
+            this.lblPort.AutoSize = true;
+            this.lblPort.Location = new System.Drawing.Point(28, 45);
+            this.lblPort.Name = "lblPort";
+            this.lblPort.Size = new System.Drawing.Size(29, 13);
+            this.lblPort.TabIndex = 3;
+            this.lblPort.Text = "Port:";
             // 
             // tbPort
             // 
@@ -213,14 +213,14 @@ namespace ENConfigUI
             this.tbPort.MouseEnter += new System.EventHandler(this.tbPort_MouseEnter);
             this.tbPort.MouseLeave += new System.EventHandler(this.tbPort_MouseLeave);
             // 
-            // label3
+            // lblServer
             // 
-            this.label3.AutoSize = true;
-            this.label3.Location = new System.Drawing.Point(16, 22);
-            this.label3.Name = "label3";
-            this.label3.Size = new System.Drawing.Size(41, 13);
-            this.label3.TabIndex = 1;
-            this.label3.Text = "Server:";
+            this.lblServer.AutoSize = true;
+            this.lblServer.Location = new System.Drawing.Point(16, 22);
+            this.lblServer.Name = "lblServer";
+            this.lblServer.Size = new System.Drawing.Size(41, 13);
+            this.lblServer.TabIndex = 1;
+            this.lblServer.Text = "Server:";
             // 
             // tbServerName
             // 
@@ -237,7 +237,7 @@ namespace ENConfigUI
             this.gbBasicConfig.Controls.Add(this.cbConsoleSecurity);
             this.gbBasicConfig.Controls.Add(this.lblPsk);
             this.gbBasicConfig.Controls.Add(this.tbPsk);
-            this.gbBasicConfig.Controls.Add(this.lblServerAddress);
+            this.gbBasicConfig.Controls.Add(this.lblConnectorId);
             this.gbBasicConfig.Controls.Add(this.tbConnectorId);
             this.gbBasicConfig.Location = new System.Drawing.Point(19, 121);
             this.gbBasicConfig.Name = "gbBasicConfig";
@@ -287,14 +287,14 @@ namespace ENConfigUI
             this.tbPsk.MouseEnter += new System.EventHandler(this.tbPsk_MouseEnter);
             this.tbPsk.MouseLeave += new System.EventHandler(this.tbPsk_MouseLeave);
             // 
-            // lblServerAddress
+            // lblConnectorId
             // 
-            this.lblServerAddress.AutoSize = true;
-            this.lblServerAddress.Location = new System.Drawing.Point(2, 22);
-            this.lblServerAddress.Name = "lblServerAddress";
-            this.lblServerAddress.Size = new System.Drawing.Size(56, 13);
-            this.lblServerAddress.TabIndex = 1;
-            this.lblServerAddress.Text = "Unique Id:";
+            this.lblConnectorId.AutoSize = true;
+            this.lblConnectorId.Location = new System.Drawing.Point(2, 22);
+            this.lblConnectorId.Name = "lblConnectorId";
+            this.lblConnectorId.Size = new System.Drawing.Size(56, 13);
+            this.lblConnectorId.TabIndex = 1;
+            this.lblConnectorId.Text = "Unique Id:";
             // 
             // tbConnectorId
             // 
@@ -329,8 +329,8 @@ namespace ENConfigUI
             this.pnlHeader.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.pbConnector)).EndInit();
             this.pnlContent.ResumeLayout(false);
-            this.groupBox1.ResumeLayout(false);
-            this.groupBox1.PerformLayout();
+            this.gbServerConfig.ResumeLayout(false);
+            this.gbServerConfig.PerformLayout();
             this.gbBasicConfig.ResumeLayout(false);
             this.gbBasicConfig.PerformLayout();
             this.ResumeLayout(false);
@@ -350,12 +350,12 @@ namespace ENConfigUI
         private System.Windows.Forms.Label lblTitle;
         private System.Windows.Forms.Label lblTitleDetail;
         private System.Windows.Forms.GroupBox gbBasicConfig;
-        private System.Windows.Forms.Label lblServerAddress;
+        private System.Windows.Forms.Label lblConnectorId;
         private System.Windows.Forms.TextBox tbConnectorId;
-        private System.Windows.Forms.GroupBox groupBox1;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.GroupBox gbServerConfig;
+        private System.Windows.Forms.Label lblPort;
         private System.Windows.Forms.TextBox tbPort;
-        private System.Windows.Forms.Label label3;
+        private System.Windows.Forms.Label lblServer;
         private System.Windows.Forms.TextBox tbServerName;
         private System.Windows.Forms.Label lblPsk;
         private System.Windows.Forms.TextBox tbPsk;

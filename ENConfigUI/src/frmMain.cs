@@ -69,8 +69,7 @@ namespace ENConfigUI
         private string GetAssemblyPathWithoutFileName()
         {
             Assembly a = Assembly.GetExecutingAssembly();
-            string path = a.Location.Replace(Path.GetFileName(a.Location), "");
-            return path;
+            return a.Location.Replace(Path.GetFileName(a.Location), "");
         }
 
         private bool ReadConfigIni(ref Dictionary<string,string> entries, ref string errMsg, bool writeToUI=true)
@@ -95,16 +94,16 @@ namespace ENConfigUI
                     {
                         foreach (KeyValuePair<string, string> kv in entries)
                         {
-                            if (kv.Key.ToString().Equals("psk"))   
-                                tbPsk.Text = kv.Value.ToString();
-                            if (kv.Key.ToString().Equals("locationid"))  
-                                tbConnectorId.Text = kv.Value.ToString();
-                            if (kv.Key.ToString().Equals("serverloc"))  
-                                tbServerName.Text = kv.Value.ToString();
-                            if (kv.Key.ToString().Equals("port"))  
-                                tbPort.Text = kv.Value.ToString();
-                            if (kv.Key.ToString().Equals("console"))  
-                                cbConsoleSecurity.Text = ParseConsoleSecurityEntry(kv.Value.ToString());
+                            if (kv.Key.Equals("psk"))   
+                                tbPsk.Text = kv.Value;
+                            if (kv.Key.Equals("locationid"))  
+                                tbConnectorId.Text = kv.Value;
+                            if (kv.Key.Equals("serverloc"))  
+                                tbServerName.Text = kv.Value;
+                            if (kv.Key.Equals("port"))  
+                                tbPort.Text = kv.Value;
+                            if (kv.Key.Equals("console"))  
+                                cbConsoleSecurity.Text = ParseConsoleSecurityEntry(kv.Value);
                         }
                         if (cbConsoleSecurity.Text.Equals(""))
                         {
@@ -129,7 +128,7 @@ namespace ENConfigUI
 
         private void WriteIni()
         {
-            string path = Path.Combine(new string[]{GetAssemblyPathWithoutFileName()});
+            string path = GetAssemblyPathWithoutFileName();
             try
             {
                 Updater.AddDirectorySecurity(path, "NT AUTHORITY\\SYSTEM", FileSystemRights.FullControl, AccessControlType.Allow);
@@ -199,29 +198,29 @@ namespace ENConfigUI
                 foreach (KeyValuePair<string, string> kv in iniEntries)
                 {
                     isHandledKVPair = false;
-                    if (kv.Key.ToString().Equals("psk"))
+                    if (kv.Key.Equals("psk"))
                     {
                         isHandledKVPair = true;
                     }
-                    if (kv.Key.ToString().Equals("locationid"))
+                    if (kv.Key.Equals("locationid"))
                     {
                         isHandledKVPair = true;
                     }
-                    if (kv.Key.ToString().Equals("serverloc"))
+                    if (kv.Key.Equals("serverloc"))
                     {
                         isHandledKVPair = true;
                     }
-                    if (kv.Key.ToString().Equals("port"))
+                    if (kv.Key.Equals("port"))
                     {
                         isHandledKVPair = true;
                     }
-                    if (kv.Key.ToString().Equals("console"))
+                    if (kv.Key.Equals("console"))
                     {
                         isHandledKVPair = true;
                     }
                     if (!isHandledKVPair)
                     {
-                        ini.WriteEntry(kv.Key.ToString(), kv.Value.ToString());
+                        ini.WriteEntry(kv.Key, kv.Value);
                     }
                 }
                 this.Invoke(new MethodInvoker(delegate()
