@@ -283,7 +283,6 @@ namespace TcpComm {
 
     private Boolean MaxSessionsReached(Boolean excludeAlwaysAllowedSessions=false) {
       int maxClCount = 0;
-      Boolean val = true;
       lock(maxClientsLock) {
         maxClCount = maxClients;
       }
@@ -301,8 +300,7 @@ namespace TcpComm {
           }
         }
       }
-      val = sesIds.Count < maxClCount ? false : true;
-      return val;
+      return sesIds.Count >= maxClCount;
     }
 
     public void AddWhitelistIpAddress(IPAddress address) {
@@ -439,7 +437,7 @@ namespace TcpComm {
               stream.Close(); client.Close(); return;
             } //End If Sesid.Equals("")
 
-            if ((MaxSessionsReached(true)==true)) {
+            if (MaxSessionsReached(true)) {
               //Check if we can let this session in despite the max client count
               Boolean admitSesion = DoesThisSessionHaveAnAlwaysAllow(Sesid);
               if (admitSesion == false) {
@@ -501,7 +499,7 @@ namespace TcpComm {
             Session sess = null;
             if (collection.GetSession(Sesid,ref sess)) {                //Look for the session in question, since it will hold the tcpstream (a class that manages the in and out data pipes)
               TcpStream newStream = new TcpStream(new TcpStream.CallBack(SessionCallbacks),ref client,Strid,Sesid,false,
-                                                  ((useEncryption | forceEncryptionUse)) ? true : false,psk, sess);           //Create a new tcp stream for the client
+                                                  useEncryption | forceEncryptionUse,psk, sess);           //Create a new tcp stream for the client
               if (!sess.dataStreamCollection.TryAdd(Strid,newStream)) {
                 theCmd = "<cmd>error=Could not add duplicate datastream: There is a datastream with that streamid in this session's collection already.</cmd>";
                 SendConnectingMessage(theCmd, ref stream, ref client, ref sndBuffer,true);

@@ -1,6 +1,3 @@
-using System.Security;
-using System.Xml.XPath;
-
 namespace Tools
 {
     /// <summary>
